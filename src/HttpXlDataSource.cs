@@ -40,8 +40,8 @@ namespace XlReport.Report
                 // Sends "?reqType=5" with no report or client.
                 HttpWebRequest request = WebRequest.CreateHttp(BuildUri(new { reqType = (int)ReqType.kRptList }));
                 request.Method = "GET";
-                HttpWebResponse response = request.GetResponse() as HttpWebResponse;
-                return new StreamReader(response.GetResponseStream()).ReadToEnd();
+                using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
+                    return new StreamReader(response.GetResponseStream()).ReadToEnd();
             }
             catch (Exception ex)
             {
@@ -56,8 +56,8 @@ namespace XlReport.Report
             {
                 HttpWebRequest request = WebRequest.CreateHttp(BuildUri(new { reqType = (int)ReqType.kCheckedRptList }));
                 request.Method = "GET";
-                HttpWebResponse response = request.GetResponse() as HttpWebResponse;
-                return new StreamReader(response.GetResponseStream()).ReadToEnd();
+                using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
+                    return new StreamReader(response.GetResponseStream()).ReadToEnd();
             }
             catch (Exception ex)
             {
@@ -68,6 +68,17 @@ namespace XlReport.Report
 
         public string GetTemplateFillData(string reportId)
         {
+            try
+            {
+                HttpWebRequest request = WebRequest.CreateHttp(BuildUri(new { reqType = (int)ReqType.kTemplateFill, reportId = reportId, client = ClientId }));
+                request.Method = "GET";
+                using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
+                    return new StreamReader(response.GetResponseStream()).ReadToEnd();
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex);
+            }
             return null;
         }
 
@@ -83,6 +94,7 @@ namespace XlReport.Report
                 // reading starts at byte 0.
                 Stream stream = new MemoryStream();
                 src.CopyTo(stream);
+                response.Close();
                 stream.Position = 0L;
                 return stream;
             }
@@ -110,7 +122,7 @@ namespace XlReport.Report
                 data.CopyTo(dest);
                 // GetResponse is what completes the upload. An HTTP error status surfaces as a
                 // WebException and is only logged.
-                request.GetResponse();
+                request.GetResponse().Close();
             }
             catch(Exception ex)
             {
@@ -124,8 +136,8 @@ namespace XlReport.Report
             {
                 HttpWebRequest request = WebRequest.CreateHttp(BuildUri(new { reqType = (int)ReqType.kRenderFill, reportId = reportId, client = ClientId }));
                 request.Method = "GET";
-                HttpWebResponse response = request.GetResponse() as HttpWebResponse;
-                return new StreamReader(response.GetResponseStream()).ReadToEnd();
+                using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
+                    return new StreamReader(response.GetResponseStream()).ReadToEnd();
             }
             catch (Exception ex)
             {
@@ -144,6 +156,7 @@ namespace XlReport.Report
                 Stream src = response.GetResponseStream();
                 Stream stream = new MemoryStream();
                 src.CopyTo(stream);
+                response.Close();
                 stream.Position = 0L;
                 return stream;
             }
@@ -164,7 +177,7 @@ namespace XlReport.Report
                 request.ContentLength = data.Length;
                 Stream dest = request.GetRequestStream();
                 data.CopyTo(dest);
-                request.GetResponse();
+                request.GetResponse().Close();
             }
             catch (Exception ex)
             {

@@ -228,11 +228,10 @@ namespace XlReport.Report {
 
                         string json = obj.ToString();
                         BinaryWriter writer = new BinaryWriter(write);
-                        // The prefix is the UTF-16 character count, while the payload is UTF-8
-                        // bytes. For example, "é" gives a prefix of 1 but two payload bytes. The
-                        // two agree only for ASCII JSON.
-                        writer.Write(BitConverter.GetBytes(json.Length));
-                        writer.Write(Encoding.UTF8.GetBytes(json));
+                        // The prefix is the byte count of the UTF-8 payload.
+                        byte[] payload = Encoding.UTF8.GetBytes(json);
+                        writer.Write(BitConverter.GetBytes(payload.Length));
+                        writer.Write(payload);
                         mutex.ReleaseMutex();
                         Log.Info("释放锁");
                         Log.Info("打开事件");

@@ -58,9 +58,9 @@ namespace XlReport.Report
                         for (int i = 0; i < srcWB.NumberOfSheets; i++)
                         {
                             ISheet srcSheet = srcWB.GetSheetAt(i);
-                            // Every sheet of a report is copied under the report's Name, not under
-                            // the sheet's own name.
-                            srcSheet.CopyTo(workBook, xlTreeItem.Name, true, true);
+                            // The first sheet of a report is copied under the report's Name, and
+                            // each further sheet under the Name and the sheet's own name.
+                            srcSheet.CopyTo(workBook, i == 0 ? xlTreeItem.Name : xlTreeItem.Name + "-" + srcSheet.SheetName, true, true);
                         }
                     }
                 }

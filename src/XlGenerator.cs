@@ -72,7 +72,7 @@ namespace XlReport.Report
                         template.SaveAs(middleStream, false, true);
                         middleStream.Position = 0;
                         IWorkbook workbook = new XSSFWorkbook(middleStream);
-                        workbook.Write(xlStream);
+                        workbook.Write(xlStream, true);
                         xlStream.Position = 0;
 
                         return true;

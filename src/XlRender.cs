@@ -85,7 +85,7 @@ namespace XlReport.Report
                     middleStream.Position = 0;
                     // The grid output passes through NPOI before reaching the caller's stream.
                     IWorkbook workbook = new XSSFWorkbook(middleStream);
-                    workbook.Write(stream);
+                    workbook.Write(stream, true);
 
                     return true;
                 }

@@ -3,6 +3,8 @@ using System;
 using System.Windows.Forms;
 using XlReport.Report;
 
+[assembly: log4net.Config.XmlConfigurator(ConfigFile = "log4net.config")]
+
 namespace XlReport
 {
     static class Program
