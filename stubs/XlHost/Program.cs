@@ -77,10 +77,10 @@ namespace XlHost
                 Console.WriteLine("no window handle came");
                 End(1);
             }
-            string handle = Read();
-            Console.WriteLine(JObject.Parse(handle).ToString(Newtonsoft.Json.Formatting.None));
+            JObject handle = JObject.Parse(Read());
+            Console.WriteLine(handle.ToString(Newtonsoft.Json.Formatting.None));
             // The real parent embeds the window; showing it is what the stand-in does instead.
-            Control window = Control.FromHandle(new IntPtr((long)JObject.Parse(handle)["HWND"]));
+            Control window = Control.FromHandle(new IntPtr((long)handle["HWND"]));
             window.Invoke(new Action(window.Show));
             string line;
             while ((line = Console.ReadLine()) != null) {
