@@ -118,8 +118,8 @@ namespace XlReport.Report
                 // position. The caller must pass a seekable stream positioned at 0, or the body
                 // falls short of the declared length.
                 request.ContentLength = data.Length;
-                Stream dest = request.GetRequestStream();
-                data.CopyTo(dest);
+                using (Stream dest = request.GetRequestStream())
+                    data.CopyTo(dest);
                 // GetResponse is what completes the upload. An HTTP error status surfaces as a
                 // WebException and is only logged.
                 request.GetResponse().Close();
@@ -175,8 +175,8 @@ namespace XlReport.Report
                 request.Method = "POST";
                 request.ContentType = "application/octet-stream";
                 request.ContentLength = data.Length;
-                Stream dest = request.GetRequestStream();
-                data.CopyTo(dest);
+                using (Stream dest = request.GetRequestStream())
+                    data.CopyTo(dest);
                 request.GetResponse().Close();
             }
             catch (Exception ex)

@@ -45,13 +45,13 @@ namespace XlReport.Report {
             }
         }
         [DllImport("Kernel32.DLL", EntryPoint = "OpenEventA")]
-        private static extern long OpenEvent(long dwDesiredAccess, long bInheritHandle, [MarshalAs(UnmanagedType.LPStr)] string lpName);
+        private static extern IntPtr OpenEvent(uint dwDesiredAccess, bool bInheritHandle, [MarshalAs(UnmanagedType.LPStr)] string lpName);
         [DllImport("Kernel32.DLL")]
-        private static extern bool SetEvent(long hEvent);
+        private static extern bool SetEvent(IntPtr hEvent);
         [DllImport("Kernel32.DLL")]
-        private static extern long WaitForSingleObject(long hHandle, long dwMilliseconds);
+        private static extern uint WaitForSingleObject(IntPtr hHandle, uint dwMilliseconds);
         [DllImport("Kernel32.DLL")]
-        private static extern bool CloseHandle(long hEvent);
+        private static extern bool CloseHandle(IntPtr hEvent);
         /// <summary>
         /// Loops until the read event can no longer be opened. The event is reopened on every pass
         /// and waited on for at most one second, so a parent that closes the event ends the loop
@@ -59,8 +59,8 @@ namespace XlReport.Report {
         /// </summary>
         private static void WaitCtrlMsg(dynamic obj) {
             while (true) {
-                var hEvent = OpenEvent(0x1F0003, 0, obj.ReadEventName);
-                if (hEvent == 0) {
+                var hEvent = OpenEvent(0x1F0003, false, obj.ReadEventName);
+                if (hEvent == IntPtr.Zero) {
                     var sb = new StringBuilder();
                     sb.AppendFormat("打开事件失败: {0}; 不再监听控制信号", obj);
                     Log.Warn(sb);
@@ -89,7 +89,7 @@ namespace XlReport.Report {
                                     // blocked by a bad message.
                                     mutex.ReleaseMutex();
                                     Log.Warn("共享内存数据长度无效: " + length);
-                                    long reply = OpenEvent(0x1F0003, 0, obj.WriteEventName);
+                                    IntPtr reply = OpenEvent(0x1F0003, false, obj.WriteEventName);
                                     SetEvent(reply);
                                     CloseHandle(reply);
                                     CloseHandle(hEvent);
@@ -101,59 +101,63 @@ namespace XlReport.Report {
                                 Log.Info("释放互斥量");
                                 var text = Encoding.UTF8.GetString(b2, 0, b2.Length);
                                 Log.Info(text);
-                                dynamic jObj = JsonConvert.DeserializeObject(text);
-                                var cmd = Convert.ToString(jObj.Command);
-                                if ("ChangeRpt" == cmd) {
-                                    // Template and RptId are static, so they carry over to the
-                                    // later export, regenerate and save commands.
-                                    Template = Convert.ToString(jObj.Type) == "Template";
-                                    RptId = Convert.ToString(jObj.RptId);
-                                    var xlExport = new ChangeRpt() {
-                                        XlDataSource = obj.XlDataSource,
-                                        Log = Log,
-                                        RptId = RptId,
-                                        Template = Template,
-                                        XlRender = obj.XlRender
-                                    };
-                                    xlExport.Execute();
-                                } else if ("ExportRptToExcel" == cmd) {
-                                    var xlExport = new XlExport() {
-                                        XlDataSource = obj.XlDataSource,
-                                        Log = Log,
-                                        Template = Template,
-                                    };
-                                    xlExport.Export(Convert.ToString(jObj.ExcelFileName));
-                                } else if ("ReGenerateRpt" == cmd) {
-                                    // Clearing the shared report id means a later SaveDocument
-                                    // does nothing until a ChangeRpt sets it again.
-                                    RptId = null;
-                                    var xlExport = new XlExport() {
-                                        XlDataSource = obj.XlDataSource,
-                                        Log = Log,
-                                        Template = Template
-                                    };
-                                    // An empty id list regenerates with no argument; otherwise the
-                                    // string is passed through as received.
-                                    var idsc = (string)Convert.ToString(jObj.IDList);
-                                    if (idsc.Length == 0) {
-                                        xlExport.ReGenerate();
-                                    } else {
-                                        xlExport.ReGenerate(idsc);
+                                try {
+                                    dynamic jObj = JsonConvert.DeserializeObject(text);
+                                    var cmd = Convert.ToString(jObj.Command);
+                                    if ("ChangeRpt" == cmd) {
+                                        // Template and RptId are static, so they carry over to the
+                                        // later export, regenerate and save commands.
+                                        Template = Convert.ToString(jObj.Type) == "Template";
+                                        RptId = Convert.ToString(jObj.RptId);
+                                        var xlExport = new ChangeRpt() {
+                                            XlDataSource = obj.XlDataSource,
+                                            Log = Log,
+                                            RptId = RptId,
+                                            Template = Template,
+                                            XlRender = obj.XlRender
+                                        };
+                                        xlExport.Execute();
+                                    } else if ("ExportRptToExcel" == cmd) {
+                                        var xlExport = new XlExport() {
+                                            XlDataSource = obj.XlDataSource,
+                                            Log = Log,
+                                            Template = Template,
+                                        };
+                                        xlExport.Export(Convert.ToString(jObj.ExcelFileName));
+                                    } else if ("ReGenerateRpt" == cmd) {
+                                        // Clearing the shared report id means a later SaveDocument
+                                        // does nothing until a ChangeRpt sets it again.
+                                        RptId = null;
+                                        var xlExport = new XlExport() {
+                                            XlDataSource = obj.XlDataSource,
+                                            Log = Log,
+                                            Template = Template
+                                        };
+                                        // An empty id list regenerates with no argument; otherwise the
+                                        // string is passed through as received.
+                                        var idsc = (string)Convert.ToString(jObj.IDList);
+                                        if (idsc.Length == 0) {
+                                            xlExport.ReGenerate();
+                                        } else {
+                                            xlExport.ReGenerate(idsc);
+                                        }
+                                    } else if ("SaveDocument" == cmd) {
+                                        var saveRpt = new SaveRpt() {
+                                            XlDataSource = obj.XlDataSource,
+                                            Log = Log,
+                                            RptId = RptId,
+                                            Template = Template,
+                                            XlRender = obj.XlRender
+                                        };
+                                        saveRpt.Execute();
                                     }
-                                } else if ("SaveDocument" == cmd) {
-                                    var saveRpt = new SaveRpt() {
-                                        XlDataSource = obj.XlDataSource,
-                                        Log = Log,
-                                        RptId = RptId,
-                                        Template = Template,
-                                        XlRender = obj.XlRender
-                                    };
-                                    saveRpt.Execute();
+                                } catch (Exception e) {
+                                    Log.Error(e);
                                 }
                                 // Signalling the write event after every command, including
-                                // unknown ones, tells the parent that the request has been
-                                // handled.
-                                long client = OpenEvent(0x1F0003, 0, obj.WriteEventName);
+                                // unknown and failed ones, tells the parent that the request has
+                                // been handled.
+                                IntPtr client = OpenEvent(0x1F0003, false, obj.WriteEventName);
                                 SetEvent(client);
                                 CloseHandle(client);
                                 Log.Info("关闭句柄");
@@ -201,7 +205,8 @@ namespace XlReport.Report {
                 // source.
                 if (!string.IsNullOrEmpty(RptId)) {
                     Stream stream = new MemoryStream();
-                    if (this.XlRender.SaveXlsx(stream)) {
+                    // Saving reads the render control, so it runs on the control's UI thread.
+                    if ((bool)this.XlRender.Invoke(new Func<bool>(() => this.XlRender.SaveXlsx(stream)))) {
                         // Rewind the stream so the data source reads the saved workbook from its
                         // start.
                         stream.Position = 0;
@@ -235,7 +240,7 @@ namespace XlReport.Report {
                         mutex.ReleaseMutex();
                         Log.Info("释放锁");
                         Log.Info("打开事件");
-                        var client = OpenEvent(0x1F0003, 0, WriteEventName);
+                        var client = OpenEvent(0x1F0003, false, WriteEventName);
                         SetEvent(client);
                         CloseHandle(client);
                         Log.Info("关闭句柄");

@@ -18,7 +18,8 @@ namespace XlReport.Tests
     public class JobTests
     {
         private static readonly string Base = AppDomain.CurrentDomain.BaseDirectory;
-        private static int port = new Random().Next(20000, 30000);
+        // Ports from the dynamic range, above what a short holds.
+        private static int port = new Random().Next(49152, 60000);
         private readonly string store = Path.Combine(Path.GetTempPath(), "xlreport-" + Guid.NewGuid().ToString("N"));
 
         public JobTests()
@@ -84,9 +85,9 @@ namespace XlReport.Tests
         }
 
         [Fact]
-        public void StartSendsTheWindowHandleAndAnUnknownCommandIsAnswered()
+        public void StartSendsTheWindowHandleAndAMalformedOrUnknownCommandIsAnswered()
         {
-            Send(Start(), "{\"Command\":\"Unknown\"}");
+            Send(Start(), "SaveDocument", "{\"Command\":\"Unknown\"}");
         }
 
         [Fact]

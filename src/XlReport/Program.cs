@@ -34,7 +34,7 @@ namespace XlReport
             // arguments match no prefix and are skipped. A bad number throws here, before Start.
             foreach (string arg in args) {
                 if (arg.StartsWith("-port")) {
-                    dataSrc.Port = short.Parse(arg.Substring("-port".Length));
+                    dataSrc.Port = int.Parse(arg.Substring("-port".Length));
                 } else if (arg.StartsWith("-client")) {
                     dataSrc.ClientId = arg.Substring("-client".Length);
                 } else if (arg.StartsWith("-processId")) {

@@ -117,11 +117,11 @@ namespace unvell.ReoGrid
         }
 
         /// <summary>
-        /// Commits the cell being edited; it runs on the control's thread, as the edit does.
+        /// Commits the cell being edited.
         /// </summary>
         public void EndEdit(EndEditReason reason)
         {
-            grid.Invoke(new Func<bool>(grid.EndEdit));
+            grid.EndEdit();
         }
 
         /// <summary>

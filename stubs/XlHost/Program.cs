@@ -18,17 +18,17 @@ namespace XlHost
 {
     static class Program
     {
-        private const long Timeout = 120000;
+        private const uint Timeout = 120000;
         private static readonly string[] FileSuffixes = { ".template.xlsx", ".render.xlsx", ".templatefill.json", ".fill.json" };
         private static MemoryMappedFile memory;
         private static Mutex mutex;
 
         [DllImport("Kernel32.DLL")]
-        private static extern long CreateEventA(long attributes, bool manualReset, bool initialState, string name);
+        private static extern IntPtr CreateEventA(IntPtr attributes, bool manualReset, bool initialState, string name);
         [DllImport("Kernel32.DLL")]
-        private static extern bool SetEvent(long hEvent);
+        private static extern bool SetEvent(IntPtr hEvent);
         [DllImport("Kernel32.DLL")]
-        private static extern long WaitForSingleObject(long hHandle, long dwMilliseconds);
+        private static extern uint WaitForSingleObject(IntPtr hHandle, uint dwMilliseconds);
         [DllImport("libc")]
         private static extern void _exit(int status);
 
@@ -56,8 +56,8 @@ namespace XlHost
             string data = Option(args, "-data");
             memory = MemoryMappedFile.CreateNew(Option(args, "-sharedMemoryName"), 1 << 16);
             mutex = new Mutex(false, Option(args, "-mutexName"));
-            long inEvent = CreateEventA(0, false, false, Option(args, "-inEventName"));
-            long outEvent = CreateEventA(0, false, false, Option(args, "-outEventName"));
+            IntPtr inEvent = CreateEventA(IntPtr.Zero, false, false, Option(args, "-inEventName"));
+            IntPtr outEvent = CreateEventA(IntPtr.Zero, false, false, Option(args, "-outEventName"));
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add("http://localhost:" + Option(args, "-port") + "/");
             listener.Start();
@@ -71,7 +71,7 @@ namespace XlHost
             AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "XlReport.exe"));
         }
 
-        private static void Talk(long inEvent, long outEvent)
+        private static void Talk(IntPtr inEvent, IntPtr outEvent)
         {
             if (WaitForSingleObject(inEvent, Timeout) != 0) {
                 Console.WriteLine("no window handle came");

@@ -9,7 +9,11 @@
 #include <time.h>
 
 #define WAIT_TIMEOUT 0x102
-#define INFINITE 0xFFFFFFFFL
+#define INFINITE 0xFFFFFFFFu
+
+typedef void *HANDLE;
+typedef unsigned int DWORD;
+typedef int BOOL;
 
 static pthread_mutex_t set_lock = PTHREAD_MUTEX_INITIALIZER;
 
@@ -23,18 +27,18 @@ static sem_t *open_named(const char *name, int flags, int initial)
     return sem == SEM_FAILED ? NULL : sem;
 }
 
-long CreateEventA(long attributes, int manualReset, int initialState, const char *name)
+HANDLE CreateEventA(void *attributes, BOOL manualReset, BOOL initialState, const char *name)
 {
-    return (long)open_named(name, O_CREAT, initialState ? 1 : 0);
+    return open_named(name, O_CREAT, initialState ? 1 : 0);
 }
 
-long OpenEventA(long desiredAccess, long inheritHandle, const char *name)
+HANDLE OpenEventA(DWORD desiredAccess, BOOL inheritHandle, const char *name)
 {
-    return (long)open_named(name, 0, 0);
+    return open_named(name, 0, 0);
 }
 
 /* Setting an event that is already set leaves it set once. */
-int SetEvent(long event)
+BOOL SetEvent(HANDLE event)
 {
     int value;
     pthread_mutex_lock(&set_lock);
@@ -44,7 +48,7 @@ int SetEvent(long event)
     return ok;
 }
 
-long WaitForSingleObject(long handle, long milliseconds)
+DWORD WaitForSingleObject(HANDLE handle, DWORD milliseconds)
 {
     struct timespec deadline;
     clock_gettime(CLOCK_REALTIME, &deadline);
@@ -62,7 +66,7 @@ long WaitForSingleObject(long handle, long milliseconds)
     return rc == 0 ? 0 : WAIT_TIMEOUT;
 }
 
-int CloseHandle(long handle)
+BOOL CloseHandle(HANDLE handle)
 {
     return sem_close((sem_t *)handle) == 0;
 }
