@@ -83,13 +83,13 @@ namespace XlReport.Report
             var list = JsonConvert.DeserializeObject<List<XlTreeItem>>(XlDataSource.GetReportList());
             foreach (XlTreeItem xlTreeItem in list)
             {
-                var xlGenertor = new XlGenerator();
-                xlGenertor.XlDataSource = this.XlDataSource;
-                xlGenertor.Log = this.Log;
+                var xlGenerator = new XlGenerator();
+                xlGenerator.XlDataSource = this.XlDataSource;
+                xlGenerator.Log = this.Log;
                 MemoryStream xlStream = new MemoryStream();
                 // Generate leaves the stream at position 0, so SetRenderData reads it from the
                 // start.
-                if (xlGenertor.Generate(xlTreeItem.RptId, xlStream))
+                if (xlGenerator.Generate(xlTreeItem.RptId, xlStream))
                 {
                     XlDataSource.SetRenderData(xlTreeItem.RptId, xlStream);
                 }
@@ -103,11 +103,11 @@ namespace XlReport.Report
             var list = idList.Split(new[] {';'});
             foreach (var id in list)
             {
-                var xlGenertor = new XlGenerator();
-                xlGenertor.XlDataSource = this.XlDataSource;
-                xlGenertor.Log = this.Log;
+                var xlGenerator = new XlGenerator();
+                xlGenerator.XlDataSource = this.XlDataSource;
+                xlGenerator.Log = this.Log;
                 MemoryStream xlStream = new MemoryStream();
-                if (xlGenertor.Generate(id, xlStream))
+                if (xlGenerator.Generate(id, xlStream))
                 {
                     XlDataSource.SetRenderData(id, xlStream);
                 }
