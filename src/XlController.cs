@@ -25,18 +25,18 @@ namespace XlReport.Report {
         public string ReadEventName { get; set; }
         public string SharedMemoryName { get; set; }
 
-        private Thread ParentProcessStatus = null;
-        private Thread CtrlProcessStatus = null;
+        private Thread ParentProcessWatcher = null;
+        private Thread CtrlMsgWatcher = null;
         /// <summary>
         /// Blocks until the parent exits, then kills this process. If no process has that id (for
         /// example the default -1), GetProcessById throws ArgumentException, which is logged, and
         /// the helper keeps running.
         /// </summary>
-        private static void WaitParentProcessExit(dynamic obj) {
+        private static void WaitParentProcessExit(dynamic processId) {
             try {
-                Process.GetProcessById(obj).WaitForExit();
+                Process.GetProcessById(processId).WaitForExit();
                 var sb = new StringBuilder();
-                sb.AppendFormat("父进程退出：processId={0}", obj);
+                sb.AppendFormat("父进程退出：processId={0}", processId);
                 sb.Append("当前进程即将退出");
                 Log.Info(sb);
                 Process.GetCurrentProcess().Kill();
@@ -77,9 +77,9 @@ namespace XlReport.Report {
                                 // report work does not block the parent from writing.
                                 mutex.WaitOne();
 
-                                var b1 = new byte[4];
-                                read.Read(b1, 0, 4);
-                                int length = BitConverter.ToInt32(b1, 0);
+                                var prefix = new byte[4];
+                                read.Read(prefix, 0, 4);
+                                int length = BitConverter.ToInt32(prefix, 0);
                                 // The length prefix is trusted only if it fits in what is left of
                                 // the view after the four prefix bytes; a negative or oversized
                                 // value would make the byte array allocation or the read fail.
@@ -95,11 +95,11 @@ namespace XlReport.Report {
                                     CloseHandle(hEvent);
                                     continue;
                                 }
-                                var b2 = new byte[length];
-                                read.Read(b2, 0, length);
+                                var payload = new byte[length];
+                                read.Read(payload, 0, length);
                                 mutex.ReleaseMutex();
                                 Log.Info("释放互斥量");
-                                var text = Encoding.UTF8.GetString(b2, 0, b2.Length);
+                                var text = Encoding.UTF8.GetString(payload, 0, payload.Length);
                                 Log.Info(text);
                                 try {
                                     dynamic jObj = JsonConvert.DeserializeObject(text);
@@ -109,14 +109,14 @@ namespace XlReport.Report {
                                         // later export, regenerate and save commands.
                                         Template = Convert.ToString(jObj.Type) == "Template";
                                         RptId = Convert.ToString(jObj.RptId);
-                                        var xlExport = new ChangeRpt() {
+                                        var changeRpt = new ChangeRpt() {
                                             XlDataSource = obj.XlDataSource,
                                             Log = Log,
                                             RptId = RptId,
                                             Template = Template,
                                             XlRender = obj.XlRender
                                         };
-                                        xlExport.Execute();
+                                        changeRpt.Execute();
                                     } else if ("ExportRptToExcel" == cmd) {
                                         var xlExport = new XlExport() {
                                             XlDataSource = obj.XlDataSource,
@@ -135,11 +135,11 @@ namespace XlReport.Report {
                                         };
                                         // An empty id list regenerates with no argument; otherwise the
                                         // string is passed through as received.
-                                        var idsc = (string)Convert.ToString(jObj.IDList);
-                                        if (idsc.Length == 0) {
+                                        string idList = Convert.ToString(jObj.IDList);
+                                        if (idList.Length == 0) {
                                             xlExport.ReGenerate();
                                         } else {
-                                            xlExport.ReGenerate(idsc);
+                                            xlExport.ReGenerate(idList);
                                         }
                                     } else if ("SaveDocument" == cmd) {
                                         var saveRpt = new SaveRpt() {
@@ -265,13 +265,13 @@ namespace XlReport.Report {
         /// </summary>
         public void Start() {
 
-            ParentProcessStatus = new Thread(new ParameterizedThreadStart(WaitParentProcessExit));
-            ParentProcessStatus.Start(ParentProcessId);
+            ParentProcessWatcher = new Thread(new ParameterizedThreadStart(WaitParentProcessExit));
+            ParentProcessWatcher.Start(ParentProcessId);
 
-            CtrlProcessStatus = new Thread(new ParameterizedThreadStart(WaitCtrlMsg));
+            CtrlMsgWatcher = new Thread(new ParameterizedThreadStart(WaitCtrlMsg));
             // The listener receives an anonymous snapshot of these values, so changing the
             // properties after Start has no effect on it.
-            CtrlProcessStatus.Start(new {
+            CtrlMsgWatcher.Start(new {
                 ReadEventName,
                 WriteEventName,
                 SharedMemoryName,
